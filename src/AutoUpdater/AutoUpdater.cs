@@ -239,6 +239,7 @@ namespace AutoUpdate
                     pageHTML[c] = ((byte)a);
                     c++;
                 }
+                MyResp.Close();
                 return pageHTML;
             }
             catch (Exception)
