@@ -144,7 +144,7 @@ namespace AutoUpdate
                                         {
                                             File.Delete(string.Format("{0}", strFileName));
                                         }
-                                        using (FileStream fs = new FileStream(string.Format(@".\{0}", strFileName), FileMode.Create))
+                                        using (FileStream fs = new FileStream(Path.Combine(".", strFileName), FileMode.Create))
                                         using (BinaryWriter w = new BinaryWriter(fs))
                                         {
                                             w.Write(myNewExecutable);    // Write the data
@@ -162,7 +162,7 @@ namespace AutoUpdate
                                     {
                                         File.Delete(string.Format("{0}", strFileName));
                                     }
-                                    using (FileStream fs = new FileStream(string.Format(@".\{0}", strFileName), FileMode.Create))
+                                    using (FileStream fs = new FileStream(Path.Combine(".", strFileName), FileMode.Create))
                                     using (BinaryWriter w = new BinaryWriter(fs))
                                     {
                                         w.Write(myNewExecutable);    // Write the data
@@ -172,7 +172,7 @@ namespace AutoUpdate
                             if (bHadProblemInUpdation)
                             {
                                 MessageBox.Show(string.Format("{0} has been updated", strAppName), Application.ProductName + " (" + strAppName + ")", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                                System.Diagnostics.Process.Start(string.Format(@".\{0}.exe", this.strProcessName));
+                                System.Diagnostics.Process.Start(Path.Combine(".", this.strProcessName + ".exe"));
                             }
                         }
                         break;
