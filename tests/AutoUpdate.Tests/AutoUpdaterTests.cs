@@ -10,6 +10,17 @@ namespace AutoUpdate.Tests
 {
     public class AutoUpdaterTests
     {
+        // A new folder holding MyApp.exe 1.0.0.0, and a server offering 2.0.0.0 of it; returns the old file.
+        static byte[] ServeNewerMyApp(Server server)
+        {
+            Harness.NewFolder();
+            byte[] old = Harness.Assembly("1.0.0.0", true);
+            File.WriteAllBytes("MyApp.exe", old);
+            server.Files["update.xml"] = Encoding.UTF8.GetBytes(Harness.Definitions("2.0.0.0", Harness.FileEntry(server, "MyApp.exe", "exe")));
+            server.Files["MyApp.exe"] = Harness.Assembly("2.0.0.0", true);
+            return old;
+        }
+
         [Fact]
         public void FewerThanFourArgumentsQuitsQuietly()
         {
@@ -24,13 +35,9 @@ namespace AutoUpdate.Tests
         [Fact]
         public void CurrentVersionStaysQuiet()
         {
-            Harness.NewFolder();
-            byte[] old = Harness.Assembly("1.0.0.0", true);
-            File.WriteAllBytes("MyApp.exe", old);
             using (var server = new Server())
             {
-                server.Files["update.xml"] = Encoding.UTF8.GetBytes(Harness.Definitions("2.0.0.0", Harness.FileEntry(server, "MyApp.exe", "exe")));
-                server.Files["MyApp.exe"] = Harness.Assembly("2.0.0.0", true);
+                byte[] old = ServeNewerMyApp(server);
 
                 Assert.Empty(Harness.Run(DialogResult.Yes, server.Url + "update.xml", "2.0.0.0", "MyApp", "MyApp", "extra/data"));
 
@@ -43,13 +50,9 @@ namespace AutoUpdate.Tests
         [Fact]
         public void NewerVersionIsOfferedAndNoChangesNothing()
         {
-            Harness.NewFolder();
-            byte[] old = Harness.Assembly("1.0.0.0", true);
-            File.WriteAllBytes("MyApp.exe", old);
             using (var server = new Server())
             {
-                server.Files["update.xml"] = Encoding.UTF8.GetBytes(Harness.Definitions("2.0.0.0", Harness.FileEntry(server, "MyApp.exe", "exe")));
-                server.Files["MyApp.exe"] = Harness.Assembly("2.0.0.0", true);
+                byte[] old = ServeNewerMyApp(server);
 
                 List<string[]> shown = Harness.Run(DialogResult.No, server.Url + "update.xml", "1.0.0.0", "MyApp", "MyApp");
 
