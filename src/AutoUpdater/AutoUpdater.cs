@@ -227,8 +227,7 @@ namespace AutoUpdate
                 }
                 HttpWebResponse MyResp = (HttpWebResponse)MyRequest.GetResponse();
                 Stream respStream = MyResp.GetResponseStream();
-                pageHTML = new byte[MyResp.ContentLength];
-                int c = 0;
+                MemoryStream pageStream = new MemoryStream();
                 while (true)
                 {
                     int a = respStream.ReadByte();
@@ -236,9 +235,9 @@ namespace AutoUpdate
                     {
                         break;
                     }
-                    pageHTML[c] = ((byte)a);
-                    c++;
+                    pageStream.WriteByte((byte)a);
                 }
+                pageHTML = pageStream.ToArray();
                 MyResp.Close();
                 return pageHTML;
             }

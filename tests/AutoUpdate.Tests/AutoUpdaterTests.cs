@@ -96,6 +96,7 @@ namespace AutoUpdate.Tests
                 server.Files["update.xml"] = Encoding.UTF8.GetBytes(Harness.Definitions("2.0.0.0", Harness.FileEntry(server, app + ".exe", "exe"), Harness.FileEntry(server, "MyLib.dll", "dll")));
                 server.Files[app + ".exe"] = Harness.Assembly("2.0.0.0", true);
                 server.Files["MyLib.dll"] = Harness.Assembly("2.0.0.0", false);
+                server.Chunked.Add("MyLib.dll");
 
                 List<string[]> shown = Harness.Run(DialogResult.Yes, server.Url + "update.xml", "1.0.0.0", "MyApp", app);
 

@@ -85,13 +85,14 @@ namespace AutoUpdate.Tests
         }
     }
 
-    // A static web server on 127.0.0.1 that serves Files by path and records each request's path and Referer.
+    // A static web server on 127.0.0.1 that serves Files by path (those in Chunked without Content-Length) and records each request's path and Referer.
     sealed class Server : IDisposable
     {
         readonly HttpListener listener = new HttpListener();
         public readonly Dictionary<string, byte[]> Files = new Dictionary<string, byte[]>();
         public readonly List<string> Requests = new List<string>();
         public readonly List<string> Referers = new List<string>();
+        public readonly List<string> Chunked = new List<string>();
         public readonly string Url;
 
         public Server()
@@ -127,7 +128,14 @@ namespace AutoUpdate.Tests
                 }
                 if (Files.TryGetValue(path, out body))
                 {
-                    context.Response.ContentLength64 = body.Length;
+                    if (Chunked.Contains(path))
+                    {
+                        context.Response.SendChunked = true;
+                    }
+                    else
+                    {
+                        context.Response.ContentLength64 = body.Length;
+                    }
                     context.Response.OutputStream.Write(body, 0, body.Length);
                 }
                 else
