@@ -93,7 +93,7 @@ namespace AutoUpdate
                                 myProcess.Kill();
                             }
                             //Download files 
-                            bool bHadProblemInUpdation = false;
+                            bool bExeUpdated = false;
                             for (int c = 1; c < 5; c++)
                             {
                                 //Current XML Node corresponds to <File> property
@@ -149,7 +149,7 @@ namespace AutoUpdate
                                         {
                                             w.Write(myNewExecutable);    // Write the data
                                         }
-                                        bHadProblemInUpdation = true;
+                                        bExeUpdated = true;
                                     }
                                     else
                                     {
@@ -169,7 +169,7 @@ namespace AutoUpdate
                                     }
                                 }
                             }
-                            if (bHadProblemInUpdation)
+                            if (bExeUpdated)
                             {
                                 MessageBox.Show(string.Format("{0} has been updated", strAppName), Application.ProductName + " (" + strAppName + ")", MessageBoxButtons.OK, MessageBoxIcon.Information);
                                 System.Diagnostics.Process.Start(Path.Combine(".", this.strProcessName + ".exe"));
