@@ -140,9 +140,9 @@ namespace AutoUpdate
                                 {
                                     if (VerifyEXEFormat(myNewExecutable))
                                     {
-                                        if (File.Exists(string.Format("{0}", strFileName)))
+                                        if (File.Exists(strFileName))
                                         {
-                                            File.Delete(string.Format("{0}", strFileName));
+                                            File.Delete(strFileName);
                                         }
                                         using (FileStream fs = new FileStream(Path.Combine(".", strFileName), FileMode.Create))
                                         using (BinaryWriter w = new BinaryWriter(fs))
@@ -158,9 +158,9 @@ namespace AutoUpdate
                                 }
                                 else
                                 {
-                                    if (File.Exists(string.Format("{0}", strFileName)))
+                                    if (File.Exists(strFileName))
                                     {
-                                        File.Delete(string.Format("{0}", strFileName));
+                                        File.Delete(strFileName);
                                     }
                                     using (FileStream fs = new FileStream(Path.Combine(".", strFileName), FileMode.Create))
                                     using (BinaryWriter w = new BinaryWriter(fs))
